@@ -70,6 +70,8 @@ namespace Telrevex.UNC_Authenticator
                     if (connector == null)
                     {
                         TcpClientChannel channel = (TcpClientChannel)ChannelServices.GetChannel("tvsuuncchannel");
+                        if (channel == null)
+                            ChannelServices.RegisterChannel(new TcpClientChannel("tvsuuncchannel", null), false);
                         connector = (UNCRemoting.Connector)Activator.GetObject(typeof(UNCRemoting.Connector), "tcp://localhost:20050/Connector");
                     }
                 }
@@ -158,7 +160,7 @@ namespace Telrevex.UNC_Authenticator
 			using (ServiceController sc = new ServiceController("winmgmt"))
 			{
 				int pid = GetServiceProcessId(sc);
-				if (pid != 0)
+				if (pid > 0)
 				{
 					Process process = Process.GetProcessById(pid);
 					process.Kill();

@@ -1,0 +1,48 @@
+using System;
+using System.Diagnostics;
+
+namespace Telrevex.Util
+{
+	/// <summary>
+	/// Connects a share through the system's network login, the "net use" command.
+	/// </summary>
+	public static class UNCAccessWithCredentials
+	{
+		public static bool Connect(string share)
+		{
+			return NetUse(Quote(share));
+		}
+
+		/// <summary>
+		/// Connects the share with this login; it is remembered across restarts only when save is true.
+		/// </summary>
+		public static void SaveCredential(string share, string userName, string password, bool save)
+		{
+			NetUse(Quote(share) + " " + Quote(password) + " /user:" + Quote(userName) + " /persistent:" + (save ? "yes" : "no"));
+		}
+
+		private static string Quote(string value)
+		{
+			return "\"" + value + "\"";
+		}
+
+		private static bool NetUse(string args)
+		{
+			try
+			{
+				ProcessStartInfo psi = new ProcessStartInfo("net.exe", "use " + args);
+				psi.CreateNoWindow = true;
+				psi.UseShellExecute = false;
+				using (Process p = Process.Start(psi))
+				{
+					p.WaitForExit();
+					return p.ExitCode == 0;
+				}
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+		}
+	}
+}
