@@ -22,7 +22,7 @@ public class UNCAuthenticatorTests : IClassFixture<Stubs>
 
 	private bool Failed(string path)
 	{
-		return EnvironmentUtilities.FailedRepository.Keys.Count(k => k.Replace('/', '\\') == path.ToUpperInvariant()) == 1;
+		return EnvironmentUtilities.FailedRepository.Keys.Count(k => k.Replace('/', '\\') == path.ToUpperInvariant().Replace('/', '\\')) == 1;
 	}
 
 	[Fact]
