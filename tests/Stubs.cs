@@ -23,7 +23,6 @@ public class Stubs : IDisposable
 
 	public Stubs()
 	{
-		Environment.SetEnvironmentVariable("PATH", Bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 		Directory.CreateDirectory(Root);
 		ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Bin, "UNCService.exe"));
 		psi.UseShellExecute = false;
