@@ -200,7 +200,8 @@ public class UNCAuthenticatorTests : IClassFixture<Stubs>
 	[Fact]
 	public void EvritraTmpUserChecksTheFolderThroughTheHelperService()
 	{
-		ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(stubs.Bin, "Example.exe"), "\"" + stubs.Unc("tmpuser") + "\"");
+		// Mono splits the command line by shell rules, which halve a run of backslashes.
+		ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(stubs.Bin, "Example.exe"), "\"" + stubs.Unc("tmpuser").Replace(@"\", @"\\") + "\"");
 		stubs.Folder("tmpuser");
 		psi.UseShellExecute = false;
 		psi.RedirectStandardOutput = true;
