@@ -227,6 +227,7 @@ namespace Telrevex.UNC_Authenticator
 				RecurseCopyKey(sourceKey, destinationKey);
 				sourceKey.Close();
 			}
+			destinationKey.Close();
 		}
 
 		/// <summary>
@@ -248,6 +249,7 @@ namespace Telrevex.UNC_Authenticator
 					RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
 					RecurseCopyKey(sourceSubKey, destSubKey);
 					sourceSubKey.Close();
+					destSubKey.Close();
 				}
 			}
 		}

@@ -128,19 +128,23 @@ public class UNCAuthenticatorTests : IClassFixture<Stubs>
 		Assert.Contains("Max Attemps reached", log.Messages);
 	}
 
-	[Fact(Skip = "Fails here: only one of the two matching subkeys is tried; under investigation")]
+	[Fact]
 	public void ImportCopiesTheFirstEntryThatMapsTheShareInAnyCase()
 	{
 		string share = stubs.Unc("imp");
 		stubs.Folder("IMP");
 		string broken = "imp-" + Guid.NewGuid().ToString("N"), other = "imp-" + Guid.NewGuid().ToString("N");
 		stubs.Apps.AddRange(new[] { broken, other });
-		RegistryKey key = Registry.LocalMachine.CreateSubKey(Stubs.MND + broken);
-		key.SetValue("Share", share);
-		key.SetValue("UNC", stubs.Unc("gone"));
-		Registry.LocalMachine.CreateSubKey(Stubs.MND + other).SetValue("UNC", stubs.Unc("IMP"));
+		// Closing a key writes it out, where mapdrv, another process, reads it.
+		using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Stubs.MND + broken))
+		{
+			key.SetValue("Share", share);
+			key.SetValue("UNC", stubs.Unc("gone"));
+		}
+		using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Stubs.MND + other))
+			key.SetValue("UNC", stubs.Unc("IMP"));
 
-		UNCAuthenticator authenticator = stubs.Authenticator(share, log.On("Connecting to local repository", () => stubs.Folder("imp")));
+		UNCAuthenticator authenticator = stubs.Authenticator(share, log);
 		authenticator.RunFromImport = true;
 		authenticator.Connect();
 		Assert.Contains("[/connect][" + other + "][/s]", stubs.Calls(authenticator));
