@@ -24,8 +24,6 @@ public class Stubs : IDisposable
 	public Stubs()
 	{
 		Directory.CreateDirectory(Root);
-		// Mono finds net.exe on PATH only when it is marked executable.
-		Process.Start("chmod", "+x " + Path.Combine(Bin, "net.exe")).WaitForExit();
 		ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Bin, "UNCService.exe"));
 		psi.UseShellExecute = false;
 		psi.RedirectStandardOutput = true;
