@@ -151,9 +151,9 @@ namespace Telrevex.UNC_Authenticator
 		}
 
 		/// <summary>
-		/// Ends the process that hosts winmgmt, then starts the service again with a fresh
-		/// controller. The first controller's cached state would still describe the service as it
-		/// was before the process was ended.
+		/// Ends the process that hosts winmgmt and waits for it to exit, then starts the stopped
+		/// service again with a fresh controller. The first controller's cached state would still
+		/// describe the service as it was before the process was ended.
 		/// </summary>
 		public static void RestartWMIService()
 		{
@@ -164,11 +164,15 @@ namespace Telrevex.UNC_Authenticator
 				{
 					Process process = Process.GetProcessById(pid);
 					process.Kill();
+					process.WaitForExit();
 				}
 			}
 			using (ServiceController sc = new ServiceController("winmgmt"))
 			{
-				sc.Start();
+				// Start throws unless the service is stopped: it is still running when its
+				// process id could not be read, or when the service manager has restarted it.
+				if (sc.Status == ServiceControllerStatus.Stopped)
+					sc.Start();
 			}
 		}
 
@@ -310,26 +314,28 @@ namespace Telrevex.UNC_Authenticator
 					ConnectionOptions options = new ConnectionOptions();
 					ManagementScope scope = new ManagementScope("\\\\localhost", options);
 					ObjectQuery query = new ObjectQuery("select Caption, DriveType from Win32_LogicalDisk");
-					ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-					ManagementObjectCollection driveList = searcher.Get();
-					foreach (ManagementObject drive in driveList)
+					using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+					using (ManagementObjectCollection driveList = searcher.Get())
 					{
-						name = drive["Caption"].ToString();
-						driveType = Int32.Parse(drive["DriveType"].ToString());
-						this.logger.Log(Level.Fine, "Drive Name: "+name+", drive type: "+driveType);
-						// In Win32_LogicalDisk, DriveType 4 marks a network drive. Only those
-						// drives can be resolved to a UNC path.
-						if (driveType == 4)
+						foreach (ManagementObject drive in driveList)
 						{
-							if (name.ToUpper() == string_piece.ToUpper())
+							name = drive["Caption"].ToString();
+							driveType = Int32.Parse(drive["DriveType"].ToString());
+							this.logger.Log(Level.Fine, "Drive Name: "+name+", drive type: "+driveType);
+							// In Win32_LogicalDisk, DriveType 4 marks a network drive. Only those
+							// drives can be resolved to a UNC path.
+							if (driveType == 4)
 							{
-								this.shareName = UNCUtilities.GetVolumeUNC(string_piece);
-								if (remainning_string.StartsWith("\\"))
-									this.shareName += remainning_string;
-								else
-									this.shareName = this.shareName + "\\" + remainning_string;
-								this.logger.Log(Level.Info, "The orginal mapped drive is: " + string_piece + ", the new share path is: " + this.shareName);
-								break;
+								if (name.ToUpper() == string_piece.ToUpper())
+								{
+									this.shareName = UNCUtilities.GetVolumeUNC(string_piece);
+									if (remainning_string.StartsWith("\\"))
+										this.shareName += remainning_string;
+									else
+										this.shareName = this.shareName + "\\" + remainning_string;
+									this.logger.Log(Level.Info, "The orginal mapped drive is: " + string_piece + ", the new share path is: " + this.shareName);
+									break;
+								}
 							}
 						}
 					}
@@ -535,127 +541,131 @@ namespace Telrevex.UNC_Authenticator
 
 			RegistryKey parentKey = Registry.LocalMachine;
 			parentKey = parentKey.OpenSubKey(registryString, true);
-
-			if (this.runFromImport)
+			try
 			{
-				if (parentKey != null)
+				if (this.runFromImport)
 				{
-					GetSubKeys(parentKey);
-				}
-
-				if (possibleList.Count == 0)
-				{
-					showDialog = true;
-				}
-				int resultMap = 1;
-				bool bMap = false;
-				for (int i = 0; i < this.possibleList.Count; i++)
-				{
-					bMap = false;
-					// Each registry entry that lists this share is tried in turn. The first one
-					// that maps with exit code 0 has its settings copied under appName.
-					resultMap = this.ExecuteCommand(MAPDRV, CONNECT_ARG + this.possibleList[i].ToString() + SILENT_MODE_ARG);
-					if (resultMap == 0)
+					if (parentKey != null)
 					{
-						if (parentKey != null)
-							CopyKey(parentKey, this.possibleList[i].ToString(), appName);
-						bMap = true;
-						this.showDialog = false;
-						break;
+						GetSubKeys(parentKey);
 					}
+
+					if (possibleList.Count == 0)
+					{
+						showDialog = true;
+					}
+					int resultMap = 1;
+					bool bMap = false;
+					for (int i = 0; i < this.possibleList.Count; i++)
+					{
+						bMap = false;
+						// Each registry entry that lists this share is tried in turn. The first one
+						// that maps with exit code 0 has its settings copied under appName.
+						resultMap = this.ExecuteCommand(MAPDRV, CONNECT_ARG + this.possibleList[i].ToString() + SILENT_MODE_ARG);
+						if (resultMap == 0)
+						{
+							if (parentKey != null)
+								CopyKey(parentKey, this.possibleList[i].ToString(), appName);
+							bMap = true;
+							this.showDialog = false;
+							break;
+						}
+					}
+
+					if (!bMap)
+						showDialog = true;
 				}
 
-				if (!bMap)
-					showDialog = true;
-			}
-
-			if (!showDialog)
-			{
-				// Imports skip the helper service and go straight to mapdrv.
-				if (!runFromImport && ConnectWithUNCServer())
-					return;
-
-				int ret = 0;
-				if (this.userName == null || this.password == null ||
-					this.userName.Equals("") || this.password.Equals(""))
+				if (!showDialog)
 				{
-					//Connect without User/Pass
-					ret = _Connect();
-					if (ret != 0)
+					// Imports skip the helper service and go straight to mapdrv.
+					if (!runFromImport && ConnectWithUNCServer())
+						return;
+
+					int ret = 0;
+					if (this.userName == null || this.password == null ||
+						this.userName.Equals("") || this.password.Equals(""))
 					{
-						String failPath1 = Path.GetDirectoryName(shareName.ToUpper(CultureInfo.InvariantCulture) + @"\");
+						//Connect without User/Pass
+						ret = _Connect();
+						if (ret != 0)
+						{
+							String failPath1 = Path.GetDirectoryName(shareName.ToUpper(CultureInfo.InvariantCulture) + @"\");
 
-                        if (!EnvironmentUtilities.FailedRepository.ContainsKey(failPath1))
-                        {
-                            EnvironmentUtilities.FailedRepository.Add(failPath1, failPath1);
-                        }
+                            if (!EnvironmentUtilities.FailedRepository.ContainsKey(failPath1))
+                            {
+                                EnvironmentUtilities.FailedRepository.Add(failPath1, failPath1);
+                            }
 
-						throw new ConnectionFailureException("Unable to access local repository");
+							throw new ConnectionFailureException("Unable to access local repository");
+						}
+					}
+					else
+					{
+						StoreCredentials(this.userName, this.password);
+						ret = _Connect();
+						if (ret != 0)
+						{
+                            String failPath2 = Path.GetDirectoryName(shareName.ToUpper(CultureInfo.InvariantCulture) + @"\");
+
+                            if (!EnvironmentUtilities.FailedRepository.ContainsKey(failPath2))
+                            {
+                                EnvironmentUtilities.FailedRepository.Add(failPath2, failPath2);
+                            }
+
+							throw new ConnectionFailureException("Unable to access local repository");
+						}
 					}
 				}
 				else
 				{
-					StoreCredentials(this.userName, this.password);
-					ret = _Connect();
-					if (ret != 0)
+					//Connection started
+					for (attempts = 0; attempts <= maxAttempts && errorLevel != 0; attempts++)
 					{
-                        String failPath2 = Path.GetDirectoryName(shareName.ToUpper(CultureInfo.InvariantCulture) + @"\");
+						errorLevel = this._Connect();
+						actualResult = errorLevel;
+						if (errorLevel == 0 && parentKey != null)
+						{
+							connectFromMapDrv = true;
+							connectFromConnector = false;
+							// After a successful mapping, this application's registry settings are
+							// copied to TMFDTEMPKEY.
+							CopyKey(parentKey, appName, "TMFDTEMPKEY");
+						}
+						else if (ConnectWithUNCServer())
+						{
+					        return;
+						}
+					}
 
-                        if (!EnvironmentUtilities.FailedRepository.ContainsKey(failPath2))
+					// If the user cleared Save password, Shutdown later overwrites the stored
+					// credentials with empty values.
+					if (null != loginDialog && false == loginDialog.SavePassword)
+					{
+						savePassword = false;
+					}
+
+					// Both conditions must hold. Running out of attempts is an error only if the last
+					// result was also a failure.
+					if (attempts > maxAttempts && actualResult != 0)
+					{
+						logger.Log(Level.Severe, "Max Attemps reached");
+                        String failPath3 = Path.GetDirectoryName(shareName.ToUpper(CultureInfo.InvariantCulture) + @"\");
+
+                        if (!EnvironmentUtilities.FailedRepository.ContainsKey(failPath3))
                         {
-                            EnvironmentUtilities.FailedRepository.Add(failPath2, failPath2);
+                            EnvironmentUtilities.FailedRepository.Add(failPath3, failPath3);
                         }
 
 						throw new ConnectionFailureException("Unable to access local repository");
 					}
 				}
 			}
-			else
+			finally
 			{
-				//Connection started
-				for (attempts = 0; attempts <= maxAttempts && errorLevel != 0; attempts++)
-				{
-					errorLevel = this._Connect();
-					actualResult = errorLevel;
-					if (errorLevel == 0 && parentKey != null)
-					{
-						connectFromMapDrv = true;
-						connectFromConnector = false;
-						// After a successful mapping, this application's registry settings are
-						// copied to TMFDTEMPKEY.
-						CopyKey(parentKey, appName, "TMFDTEMPKEY");
-					}
-					else if (ConnectWithUNCServer())
-					{
-				        return;
-					}
-				}
-
-				// If the user cleared Save password, Shutdown later overwrites the stored
-				// credentials with empty values.
-				if (null != loginDialog && false == loginDialog.SavePassword)
-				{
-					savePassword = false;
-				}
-
-				// Both conditions must hold. Running out of attempts is an error only if the last
-				// result was also a failure.
-				if (attempts > maxAttempts && actualResult != 0)
-				{
-					logger.Log(Level.Severe, "Max Attemps reached");
-                    String failPath3 = Path.GetDirectoryName(shareName.ToUpper(CultureInfo.InvariantCulture) + @"\");
-
-                    if (!EnvironmentUtilities.FailedRepository.ContainsKey(failPath3))
-                    {
-                        EnvironmentUtilities.FailedRepository.Add(failPath3, failPath3);
-                    }
-
-					throw new ConnectionFailureException("Unable to access local repository");
-				}
+				if (parentKey != null)
+					parentKey.Close();
 			}
-
-			if (parentKey != null)
-				parentKey.Close();
 		}
 
         private bool IsDirectoryExists(String shareName)
