@@ -258,13 +258,13 @@ namespace Telrevex.UNC_Authenticator
 			}
 		}
 
-		private void GetSubKeys(RegistryKey SubKey)
+		private void GetSubKeys(RegistryKey parentKey)
 		{
-			this.subKeyList.AddRange(SubKey.GetSubKeyNames());
+			this.subKeyList.AddRange(parentKey.GetSubKeyNames());
 
 			for (int i = 0; i < this.subKeyList.Count; i++)
 			{
-				DisplaySubKey((string)this.subKeyList[i], this.shareName);
+				AddMatchingSubKey((string)this.subKeyList[i], this.shareName);
 			}
 		}
 
@@ -272,23 +272,23 @@ namespace Telrevex.UNC_Authenticator
 		/// Value data is compared with the share name without regard to case. A subkey is collected
 		/// once, on its first matching value.
 		/// </summary>
-		private void DisplaySubKey(string subKey, string compare)
+		private void AddMatchingSubKey(string subKey, string compare)
 		{
-			RegistryKey currentUser = Registry.LocalMachine;
-			currentUser = currentUser.OpenSubKey(registryString + subKey);
-			if (currentUser != null)
+			RegistryKey key = Registry.LocalMachine;
+			key = key.OpenSubKey(registryString + subKey);
+			if (key != null)
 			{
-				String[] names = currentUser.GetValueNames();
+				String[] names = key.GetValueNames();
 				foreach (String name in names)
 				{
-					String test = currentUser.GetValue(name) as string;
-					if (test != null && test.ToUpper() == compare.ToUpper())
+					String value = key.GetValue(name) as string;
+					if (value != null && value.ToUpper() == compare.ToUpper())
 					{
 						this.possibleList.Add(subKey);
 						break;
 					}
 				}
-				currentUser.Close();
+				key.Close();
 			}
 		}
 
@@ -299,11 +299,11 @@ namespace Telrevex.UNC_Authenticator
 				return;
 			if (this.shareName.StartsWith(DOUBLE_SLASH))
 				return;
-			// For a mapped path such as Z:\backup, string_piece is "Z:" and remainning_string is
+			// For a mapped path such as Z:\backup, driveLetter is "Z:" and remainingPath is
 			// "\backup". The two are joined back onto the volume's UNC root.
-			String string_piece = this.shareName.Substring(0, 2);
-			String remainning_string = this.shareName.Substring(2, this.shareName.Length - 2);
-			remainning_string = remainning_string.Trim();
+			String driveLetter = this.shareName.Substring(0, 2);
+			String remainingPath = this.shareName.Substring(2, this.shareName.Length - 2);
+			remainingPath = remainingPath.Trim();
 			String name = null;
 			int driveType = -1;
 			int retryResolve = 0;
@@ -326,14 +326,14 @@ namespace Telrevex.UNC_Authenticator
 							// drives can be resolved to a UNC path.
 							if (driveType == 4)
 							{
-								if (name.ToUpper() == string_piece.ToUpper())
+								if (name.ToUpper() == driveLetter.ToUpper())
 								{
-									this.shareName = UNCUtilities.GetVolumeUNC(string_piece);
-									if (remainning_string.StartsWith("\\"))
-										this.shareName += remainning_string;
+									this.shareName = UNCUtilities.GetVolumeUNC(driveLetter);
+									if (remainingPath.StartsWith("\\"))
+										this.shareName += remainingPath;
 									else
-										this.shareName = this.shareName + "\\" + remainning_string;
-									this.logger.Log(Level.Info, "The orginal mapped drive is: " + string_piece + ", the new share path is: " + this.shareName);
+										this.shareName = this.shareName + "\\" + remainingPath;
+									this.logger.Log(Level.Info, "The orginal mapped drive is: " + driveLetter + ", the new share path is: " + this.shareName);
 									break;
 								}
 							}
@@ -534,7 +534,7 @@ namespace Telrevex.UNC_Authenticator
 
 			int actualResult = 0;
 
-			// GetSubKeys and DisplaySubKey only ever append to these lists, so they are cleared
+			// GetSubKeys and AddMatchingSubKey only ever append to these lists, so they are cleared
 			// before each scan.
 			possibleList.Clear();
 			subKeyList.Clear();
