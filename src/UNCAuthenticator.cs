@@ -69,7 +69,7 @@ namespace Telrevex.UNC_Authenticator
                 {
                     if (connector == null)
                     {
-                        TcpClientChannel channel = (TcpClientChannel)ChannelServices.GetChannel("tvsuuncchannel");
+                        IChannel channel = ChannelServices.GetChannel("tvsuuncchannel");
                         if (channel == null)
                             ChannelServices.RegisterChannel(new TcpClientChannel("tvsuuncchannel", null), false);
                         connector = (UNCRemoting.Connector)Activator.GetObject(typeof(UNCRemoting.Connector), "tcp://localhost:20050/Connector");
@@ -397,7 +397,7 @@ namespace Telrevex.UNC_Authenticator
                 if (connectStatus.IsSuccess)
                 {
                     connectFromMapDrv = false;
-                    connectFromConnector = true; ;
+                    connectFromConnector = true;
 
 
                     if (!connectStatusTable.Contains(this.shareName))
@@ -408,7 +408,7 @@ namespace Telrevex.UNC_Authenticator
                 else
                 {
 					connectFromMapDrv = true;
-                    connectFromConnector = false;; 
+                    connectFromConnector = false;
                     thisMachine = false;
                 }         
 				
@@ -768,14 +768,12 @@ namespace Telrevex.UNC_Authenticator
 
 		public int StoreCredentials(string username, string pssword)
 		{
-			int shareNameLength = 0;
 			String tempShareName = "";
 			// A trailing backslash is dropped before the path is wrapped in quotes. Left in place,
 			// it would escape the closing quote and merge the following arguments into the path.
 			if (this.shareName.EndsWith("\\"))
 			{
-				shareNameLength = this.shareName.Length;
-				tempShareName = this.shareName.Substring(0, shareNameLength - 1);
+				tempShareName = this.shareName.Substring(0, this.shareName.Length - 1);
 			}
 			else
 			{
