@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -18,7 +19,7 @@ public class Stubs : IDisposable
 	public const string MND = @"software\Evritra\MND\";
 	public readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
 	public readonly string Root = Path.Combine(Path.GetTempPath(), "unc-" + Guid.NewGuid().ToString("N"));
-	public readonly System.Collections.Generic.List<string> Apps = new System.Collections.Generic.List<string> { "TMFDTEMPKEY" };
+	public readonly List<string> Apps = new List<string> { "TMFDTEMPKEY" };
 	private readonly Process service;
 
 	public Stubs()
@@ -113,7 +114,7 @@ public class Stubs : IDisposable
 /// </summary>
 public class TestLog : ILogger
 {
-	public readonly System.Collections.Generic.List<string> Messages = new System.Collections.Generic.List<string>();
+	public readonly List<string> Messages = new List<string>();
 	private string trigger;
 	private Action action;
 
