@@ -783,7 +783,7 @@ namespace Telrevex.UNC_Authenticator
             return this.ExecuteCommand(MAPDRV, STORE_ARG + this.appName + UNC_ARG + ShareDirName + USER_ARG + QuoteArgument(username) + PASSWORD_ARG + QuoteArgument(pssword) + TIMEOUT + UNCAuthenticator.timeOut + UNCAuthenticator.SILENT_MODE_ARG);
 		}
 
-		private static string QuoteArgument(string value)
+		internal static string QuoteArgument(string value)
 		{
 			// Null or empty values are returned as they are, unquoted, so an empty credential adds
 			// nothing to the command line.

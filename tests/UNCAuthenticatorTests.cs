@@ -62,13 +62,14 @@ public class UNCAuthenticatorTests : IClassFixture<Stubs>
 		thrown = Stubs.WithDialogs(stubs.Authenticator(share, log).Connect, (form, boxes) =>
 		{
 			boxes[0].Text = "bob";
-			boxes[1].Text = "secret";
+			boxes[1].Text = @"se""cret\";
 			stubs.Folder("login");
 			((Button)form.AcceptButton).PerformClick();
 		});
 		Assert.Null(thrown);
 		RegistryKey login = Registry.CurrentUser.OpenSubKey(@"Network\" + share.Replace('\\', '$'));
 		Assert.Equal("bob", login.GetValue("UserName"));
+		Assert.Equal(@"se""cret\", login.GetValue("Password"));
 		Assert.Equal(0, login.GetValue("Remembered"));
 	}
 

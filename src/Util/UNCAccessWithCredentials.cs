@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using Telrevex.UNC_Authenticator;
 
 namespace Telrevex.Util
 {
@@ -21,9 +22,12 @@ namespace Telrevex.Util
 			NetUse(Quote(share) + " " + Quote(password) + " /user:" + Quote(userName) + " /persistent:" + (save ? "yes" : "no"));
 		}
 
+		/// <summary>
+		/// An empty value stays as "", so net use still finds each argument in its place.
+		/// </summary>
 		private static string Quote(string value)
 		{
-			return "\"" + value + "\"";
+			return value.Length == 0 ? "\"\"" : UNCAuthenticator.QuoteArgument(value);
 		}
 
 		private static bool NetUse(string args)
